@@ -472,6 +472,10 @@ namespace RealScenery
             ringCollision.SetActive(true);
             ringCollision.transform.position = position;
             ringCollision.transform.rotation = rotation;
+
+            ringLeaves.SetActive(true);
+            ringLeaves.transform.position = position;
+            ringLeaves.transform.rotation = rotation;
         }
 
         void PlacePitInGym()
@@ -524,6 +528,10 @@ namespace RealScenery
             ringCollision.SetActive(true);
             ringCollision.transform.position = position;
             ringCollision.transform.rotation = rotation;
+
+            ringLeaves.SetActive(true);
+            ringLeaves.transform.position = position;
+            ringLeaves.transform.rotation = rotation;
         }
 
         void PlacePitInPark()
