@@ -1,8 +1,9 @@
 /*
  * The start: plays the mod loader and the game. It finds the mod through its MelonInfo attribute,
  * initializes it, then visits each map named on the command line, stepping frames until nothing
- * is pending, and prints what the mod did there. With --guest the local player is a guest, who
- * waits five seconds in the park before the host's event arrives, twice.
+ * is pending, and prints what the mod did there. An argument Key=value changes that setting
+ * between visits, as a settings menu in the game would. With --guest the local player is a guest,
+ * who waits five seconds in the park before the host's event arrives, twice.
  */
 using System;
 using System.Collections.Generic;
@@ -33,6 +34,12 @@ namespace Example
 
             foreach (string map in maps)
             {
+                if (map.Contains('='))
+                {
+                    string[] setting = map.Split('=');
+                    MelonPreferences.GetEntry<bool>(info.Name, setting[0]).Value = bool.Parse(setting[1]);
+                    continue;
+                }
                 SceneManager.LoadScene(map);
                 if (map == "Park" && !Photon.Room.isHost)
                 {

@@ -217,15 +217,15 @@ namespace RealScenery
 
         IEnumerator DoPark()
         {
-            // Park objects are looked up only after this delay, and the placement below uses the
-            // stored copies, so they must already exist.
+            // Park objects are looked up only after this delay. The placement below uses the
+            // stored copies, so it is skipped until a gym visit has loaded them.
             yield return new WaitForSeconds(3);
             GameObject vista = GameObjects.Park.SCENE.ParkVIsta.GetGameObject();
             AddCollider(vista);
             if (ShouldUseNoise.Value) ApplyNoiseTexture(vista);
             RemoveParkKillBox();
             ChangeCameraClipPlane();
-            if (ShouldLoadOtherMaps.Value)
+            if (ShouldLoadOtherMaps.Value && alreadyLoadedScenery)
             {
                 PlaceGymInPark();
                 PlacePitInPark();

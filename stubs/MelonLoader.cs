@@ -43,7 +43,11 @@ namespace MelonLoader
 
     public static class MelonPreferences
     {
-        public static MelonPreferences_Category CreateCategory(string identifier) => new MelonPreferences_Category(identifier);
+        static readonly Dictionary<string, MelonPreferences_Category> categories = new Dictionary<string, MelonPreferences_Category>();
+
+        public static MelonPreferences_Category CreateCategory(string identifier) => categories[identifier] = new MelonPreferences_Category(identifier);
+
+        public static MelonPreferences_Entry<T> GetEntry<T>(string category_identifier, string identifier) => (MelonPreferences_Entry<T>)categories[category_identifier].created[identifier];
     }
 
     public class MelonPreferences_Category
@@ -52,6 +56,7 @@ namespace MelonLoader
         string filePath;
         readonly Dictionary<string, string> saved = new Dictionary<string, string>();
         readonly List<Func<string>> entries = new List<Func<string>>();
+        internal readonly Dictionary<string, object> created = new Dictionary<string, object>();
 
         internal MelonPreferences_Category(string identifier) { this.identifier = identifier; }
 
@@ -69,6 +74,7 @@ namespace MelonLoader
         {
             var entry = new MelonPreferences_Entry<T> { Value = saved.TryGetValue(identifier, out string value) ? JsonSerializer.Deserialize<T>(value) : default_value };
             entries.Add(() => $"{identifier} = {JsonSerializer.Serialize(entry.Value)}");
+            created[identifier] = entry;
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             File.WriteAllLines(filePath, entries.Select(e => e()).Prepend($"[{this.identifier}]"));
             return entry;

@@ -111,6 +111,12 @@ namespace RealScenery.Tests
             Assert.Contains("kept GYMMoss(Clone) active True at (636.7192, 636.8054, 102.7793) turned (270, 155.581, 0)", park);
             Assert.Contains("kept PARK(Clone) active False", park);
             Assert.Contains("kill cubes 1", park);
+
+            // Other arenas switched on only after the gym visit: none are loaded yet, the park
+            // is blended all the same.
+            park = Visits(Run("LoadOtherMapModels = false\n", "Gym", "LoadOtherMapModels=true", "Park"))[1];
+            Assert.Contains("vista layer 9, colliders 1", park);
+            Assert.Contains("kill cubes 0", park);
         }
 
         [Fact]
