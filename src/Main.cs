@@ -92,7 +92,7 @@ namespace RealScenery
             LoadPreferences();
 
             //Map changed into gym
-            Actions.onMapInitialized += (System.Action<string>)((map) =>
+            Actions.onMapInitialized += (map) =>
             {
                 // Resetting alreadyEnabled here lets the park setup run again on the next park
                 // visit.
@@ -145,7 +145,6 @@ namespace RealScenery
                 {
                     // Only the host starts the park setup here; guests wait for the event handled
                     // in OnEvent.
-                    PlayerManager manager = Singleton<PlayerManager>.instance;
                     if (Calls.Players.IsHost())
                     {
                         MelonCoroutines.Start(DoPark());
@@ -158,7 +157,7 @@ namespace RealScenery
                     {
                     }
                 }
-            });
+            };
         }
 
         void PlaceOtherMapsInGym()
