@@ -1,5 +1,5 @@
 /*
- * The start: plays the mod loader and the game. It finds the mod through its MelonInfo attribute,
+ * Plays the mod loader and the game. It finds the mod through its MelonInfo attribute,
  * initializes it, then visits each map named on the command line, stepping frames until nothing
  * is pending, and prints what the mod did there. An argument Key=value changes that setting
  * between visits, as a settings menu in the game would. With --guest the local player is a guest,

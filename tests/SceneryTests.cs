@@ -1,7 +1,7 @@
 /*
- * One test a job. Each runs the built example as its own process, a fresh game session since
- * Main's fields are static, in a temporary game folder holding the noise bundle and, where a
- * setting is off, a config.cfg, and reads what it prints.
+ * One test for each thing the mod does. Each runs the built example as its own process, a fresh
+ * game session since Main's fields are static, in a temporary game folder holding the noise bundle
+ * and, where a setting is off, a config.cfg, and reads what it prints.
  */
 using System;
 using System.Diagnostics;
@@ -14,7 +14,7 @@ using Xunit;
 
 namespace RealScenery.Tests
 {
-    public class JobTests
+    public class SceneryTests
     {
         const string ringInGym = "at (-594.87, -208.8043, -453.5485) turned (0, 16.7218, 0)";
         const string ringInPark = "at (598.605, 435.6898, 835.7606) turned (-0, 143.6651, 0)";
